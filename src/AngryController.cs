@@ -9,7 +9,7 @@ namespace ObbeVio
     /// </summary>
     internal sealed class AngryController : MonoBehaviour
     {
-        internal const string PerkId = "taldavan_angry";
+        internal const string PerkId = "brokenshoes_angry";
 
         /// <summary>True while the local player has the angry perk. Safe to read every frame.</summary>
         internal static bool Active;

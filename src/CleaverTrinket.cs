@@ -18,7 +18,7 @@ namespace ObbeVio
     /// prefab (name, itemName and prefabName containing "cleaver"). When nothing matches it logs every
     /// item prefab it did find, and gives nothing.
     /// </summary>
-    internal static class CleaverTrinket
+    internal static partial class CleaverTrinket
     {
         internal const string TrinketId = "calrotro_cleaver";
 

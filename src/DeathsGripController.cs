@@ -1,6 +1,6 @@
 /*
  * Keeps the static Active flag in step with whether the current living player has the
- * taldavan_deathsgrip perk, rechecking every frame through Update.
+ * brokenshoes_deathsgrip perk, rechecking every frame through Update.
  */
 using UnityEngine;
 
@@ -11,7 +11,7 @@ namespace ObbeVio
     /// </summary>
     internal sealed class DeathsGripController : MonoBehaviour
     {
-        internal const string PerkId = "taldavan_deathsgrip";
+        internal const string PerkId = "brokenshoes_deathsgrip";
 
         internal static bool Active;
 

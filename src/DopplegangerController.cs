@@ -200,7 +200,7 @@ namespace ObbeVio
 				if (hands.Length > 1) g1 = ReadGrip(hands[1], player, out grip1);
 			}
 			bool grounded = false;
-			grounded = Priv.Get<bool>(player, "isGrounded");
+			grounded = Priv.Get<bool>(player, "isGrounded", false);
 
 			_samples.Add(new Sample()
 			{
@@ -404,7 +404,7 @@ namespace ObbeVio
 		// Moved: a non-zero input axis, or, if the axis can't be read, more than 0.5 m from the start.
 		private bool PlayerMoved(ENT_Player player)
 		{
-			object v = Priv.Get<object>(player, "inputAxis");
+			object v = Priv.Get<object>(player, "inputAxis", null);
 			// A squared magnitude of 0.01 is an axis length of 0.1.
 			if (v is Vector2 a) { if (a.sqrMagnitude > 0.01f) return true; }
 			else if (v is Vector3 b) { if (b.sqrMagnitude > 0.01f) return true; }

@@ -8,7 +8,7 @@ namespace ObbeVio
     // frame while the local player is alive and has the Linked perk.
     internal sealed class LinkedController : MonoBehaviour
     {
-        internal const string PerkId = "taldavan_linked";
+        internal const string PerkId = "brokenshoes_linked";
 
         private bool _active;
         private ENT_Player _player;

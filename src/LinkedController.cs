@@ -10,7 +10,7 @@ namespace ObbeVio
 {
     internal sealed class LinkedController : MonoBehaviour
     {
-        internal const string PerkId = "taldavan_linked";
+        internal const string PerkId = "brokenshoes_linked";
 
         private bool _active;
         private ENT_Player _player;

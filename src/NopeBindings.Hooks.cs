@@ -94,7 +94,7 @@ namespace ObbeVio
     // the Nope! perk. Active gates the patches above.
     internal sealed class NopeController : MonoBehaviour
     {
-        internal const string PerkId = "taldavan_nope";
+        internal const string PerkId = "brokenshoes_nope";
         internal static bool Active;
 
         private void Update()

@@ -9,7 +9,7 @@ namespace ObbeVio
     // the Pistol Pack perk. Active gates the spawn patch below.
     internal sealed class PistolPackController : MonoBehaviour
     {
-        internal const string PerkId = "taldavan_pistolpack";
+        internal const string PerkId = "brokenshoes_pistolpack";
         internal static bool Active;
 
         private void Awake()

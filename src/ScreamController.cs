@@ -11,7 +11,7 @@ namespace ObbeVio
     // sound mixer group the game uses, so any mixer effects defined against that group still apply to it.
     internal sealed class ScreamController : MonoBehaviour
     {
-        internal const string PerkId = "taldavan_shutup";
+        internal const string PerkId = "brokenshoes_shutup";
         private const string ResourceName = "scream.mp3";
 
         private AudioSource _src;

@@ -12,7 +12,7 @@ namespace ObbeVio
     // perk is gone.
     internal sealed class TinyController : MonoBehaviour
     {
-        internal const string PerkId = "taldavan_tiny";
+        internal const string PerkId = "brokenshoes_tiny";
 
         private ENT_Player _player;
         private bool _applied;

@@ -55,7 +55,7 @@ namespace ObbeVio
         /// </summary>
         internal static ViewersController Instance;
 
-        internal const string PerkId = "taldavan_viewers";
+        internal const string PerkId = "brokenshoes_viewers";
         private const float Max = 100f;
 
         private bool _active;
