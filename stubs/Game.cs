@@ -260,8 +260,18 @@ public class CL_AssetManager
 {
     public static WKAssetDatabase database = ScriptableObject.CreateInstance<WKAssetDatabase>();
 
+    /// <summary>Combines the loaded databases afresh on each call (here the one base database).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static WKAssetDatabase GetFullCombinedAssetDatabase() => database;
+    public static WKAssetDatabase GetFullCombinedAssetDatabase()
+    {
+        WKAssetDatabase combined = ScriptableObject.CreateInstance<WKAssetDatabase>();
+        combined.itemPrefabs.AddRange(database.itemPrefabs);
+        combined.entityPrefabs.AddRange(database.entityPrefabs);
+        combined.denizenPrefabs.AddRange(database.denizenPrefabs);
+        combined.perkAssets.AddRange(database.perkAssets);
+        UnityEngine.Object.Live.Remove(combined); // a temporary, not a loaded asset
+        return combined;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static Perk GetPerkAsset(string id) => GetFullCombinedAssetDatabase().perkAssets.FirstOrDefault(p => p != null && p.id == id);
@@ -323,6 +333,14 @@ public class Perk : ScriptableObject
     public Sprite icon, perkCard, perkFrame;
     public List<string> tags = new List<string>();
     public List<PerkModule> modules = new List<PerkModule>();
+    public SpawnSettings spawnSettings;
+
+    /// <summary>How often a perk machine deals this perk.</summary>
+    public class SpawnSettings
+    {
+        public float spawnChance = 1f, chanceMultiplier = 1f;
+        public float GetEffectiveSpawnChance() => spawnChance * chanceMultiplier;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Initialize() { buff?.Initialize(); }

@@ -57,6 +57,10 @@ namespace ObbeVio.Tests
             Perk tiny = CL_AssetManager.GetPerkAsset("brokenshoes_tiny");
             Assert.Equal("brokenshoes_tiny", tiny.id);
             Assert.NotNull(tiny.icon);
+            HoardersDelightConfig.Enabled.Value = false;
+            try { Assert.Null(CL_AssetManager.GetPerkAsset(HoardersDelight.PerkId)); }
+            finally { HoardersDelightConfig.Enabled.Value = true; }
+            Assert.Equal(HoardersDelight.PerkId, CL_AssetManager.GetPerkAsset(HoardersDelight.PerkId).id);
         }
 
         [Fact]
