@@ -1,6 +1,7 @@
 // Plays BepInEx's part: hands the plug-in a config file, creates its GameObject so that Awake runs,
 // starts a run in the stand-in game with the bindings and trinkets named on the command line, drives
-// the frames and passes each line of standard input to the game's console.
+// the frames and passes each line of standard input to the game's console. A few words stand for what a
+// player does in the game (see Act); each line is followed by one second of frames.
 using System;
 using System.IO;
 using BepInEx;
@@ -25,10 +26,35 @@ internal static class Program
         string line;
         while ((line = Console.ReadLine()) != null)
         {
-            if (line.Trim().Length > 0) CommandConsole.Execute(line.Trim());
+            string[] words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length > 0 && !Act(player, words)) CommandConsole.Execute(line.Trim());
             Engine.Run(1f);
+            Console.WriteLine("Health " + player.health + ", move speed " + player.GetMoveSpeed() + ", at " + player.transform.position);
+            foreach (UnityEngine.UI.Image bar in UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Image>())
+                if (bar.type == UnityEngine.UI.Image.Type.Filled) Console.WriteLine("On screen: " + bar.transform.parent.parent.name + " bar " + bar.fillAmount.ToString("0.00"));
         }
         Console.WriteLine("Health " + player.health + ", dead " + player.dead);
         return 0;
+    }
+
+    private static float Number(string[] words, float fallback) => words.Length > 1 ? float.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture) : fallback;
+
+    /// <summary>The player's own actions; false for a line that is meant for the game's console.</summary>
+    private static bool Act(ENT_Player player, string[] words)
+    {
+        switch (words[0])
+        {
+            case "wait": Engine.Run(Number(words, 1f)); return true;
+            case "move": player.inputAxis = new Vector2(Number(words, 1f), words.Length > 2 ? float.Parse(words[2], System.Globalization.CultureInfo.InvariantCulture) : 0f); return true;
+            case "stop": player.inputAxis = Vector2.zero; return true;
+            case "crouch": player.crouching = true; return true;
+            case "stand": player.crouching = false; return true;
+            case "pause": CL_GameManager.gMan.isPaused = true; return true;
+            case "resume": CL_GameManager.gMan.isPaused = false; return true;
+            case "damage": player.Damage(Damageable.DamageInfo.CreateDamageInfo(Number(words, 10f), "example")); return true;
+            case "roach": CL_GameManager.gMan.AddRoaches((int)Number(words, 1f)); return true;
+            case "kill": new GameObject("Teeth").AddComponent<DEN_Teeth>().Kill("player"); return true;
+        }
+        return false;
     }
 }

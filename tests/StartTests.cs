@@ -21,8 +21,13 @@ namespace ObbeVio.Tests
             Plugin = new GameObject("BepInEx_Manager").AddComponent<AwfulBindingsPlugin>();
             new GameObject("GameManager").AddComponent<CL_GameManager>();
         }
+        // Ends the run before (the previous player is destroyed and a frame lets the controllers see it).
         internal static ENT_Player StartRun(params string[] picked)
         {
+            _ = Plugin;
+            if (ENT_Player.GetPlayer() != null) UnityEngine.Object.Destroy(ENT_Player.GetPlayer().gameObject);
+            CL_GameManager.gMan.isPaused = false;
+            Engine.Frame(0.02f);
             ENT_Player player = new GameObject("Player").AddComponent<ENT_Player>();
             TrinketRegistry.StartRun(player, picked);
             return player;
