@@ -29,7 +29,8 @@ internal static class Program
             string[] words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (words.Length > 0 && !Act(player, words)) CommandConsole.Execute(line.Trim());
             Engine.Run(1f);
-            Console.WriteLine("Health " + player.health + ", move speed " + player.GetMoveSpeed() + ", at " + player.transform.position);
+            Console.WriteLine("Health " + player.health + ", move speed " + player.GetMoveSpeed() + ", at " + player.transform.position
+                + ", grip " + player.hands[0].gripStrength.ToString("0.0") + "/" + player.hands[1].gripStrength.ToString("0.0") + ", height " + player.standingHeight);
             foreach (UnityEngine.UI.Image bar in UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Image>())
                 if (bar.type == UnityEngine.UI.Image.Type.Filled) Console.WriteLine("On screen: " + bar.transform.parent.parent.name + " bar " + bar.fillAmount.ToString("0.00"));
         }
@@ -54,6 +55,8 @@ internal static class Program
             case "damage": player.Damage(Damageable.DamageInfo.CreateDamageInfo(Number(words, 10f), "example")); return true;
             case "roach": CL_GameManager.gMan.AddRoaches((int)Number(words, 1f)); return true;
             case "kill": new GameObject("Teeth").AddComponent<DEN_Teeth>().Kill("player"); return true;
+            case "grab": player.Grab((int)Number(words, 0f), new GameObject("Handhold").AddComponent<CL_Handhold>()); return true;
+            case "release": player.Release((int)Number(words, 0f)); return true;
         }
         return false;
     }
