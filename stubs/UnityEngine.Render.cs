@@ -282,7 +282,7 @@ namespace UnityEngine.SceneManagement
 
 namespace UnityEngine.Networking
 {
-    public class DownloadHandler { internal AudioClip clip; internal string error; }
+    public class DownloadHandler { internal AudioClip clip; }
     public class DownloadHandlerAudioClip : DownloadHandler
     {
         public static AudioClip GetContent(UnityWebRequest req) =>
