@@ -22,6 +22,7 @@ internal static class Program
         TrinketRegistry.StartRun(player, args);
         Console.WriteLine("Run started with: " + string.Join(", ", args) + "; move speed " + player.GetMoveSpeed() + ", jump " + player.GetJumpPower());
 
+        BuildLevel();
         Engine.Run(1f);
         string line;
         while ((line = Console.ReadLine()) != null)
@@ -59,7 +60,38 @@ internal static class Program
             case "kill": new GameObject("Teeth").AddComponent<DEN_Teeth>().Kill("player"); return true;
             case "grab": player.Grab((int)Number(words, 0f), new GameObject("Handhold").AddComponent<CL_Handhold>()); return true;
             case "release": player.Release((int)Number(words, 0f)); return true;
+            case "spawn": Spawn(); return true;
         }
         return false;
+    }
+
+    /// <summary>The level's spawners: roaches from two of them, denizens from the others and a wave zone.</summary>
+    private static void BuildLevel()
+    {
+        GameObject Prefab(string name) { GameObject go = new GameObject(name); go.transform.position = Vector3.down * 100f; return go; }
+        GameObject[] roaches = { Prefab("Roach"), Prefab("Roach_Gold"), Prefab("Roach_Red"), Prefab("Roach_Plat"), Prefab("Roach_Ruby") };
+        GameObject teeth = Prefab("Teeth"), door = Prefab("Door");
+        teeth.AddComponent<DEN_Teeth>();
+        door.AddComponent<DEN_Barnacle>();
+        CL_AssetManager.database.entityPrefabs.AddRange(roaches);
+        CL_AssetManager.database.denizenPrefabs.AddRange(new[] { teeth, door });
+        SpawnTable roachTable = SpawnTable.Of(roaches), denizenTable = SpawnTable.Of(teeth, door);
+        new GameObject("SPT Spawner").AddComponent<UT_SPT_Spawner>().spawnTable = roachTable;
+        new GameObject("Radius Spawner").AddComponent<UT_RadiusSpawner>().spawnTable = roachTable;
+        new GameObject("Trigger Spawner").AddComponent<UT_TriggerSpawner>().spawnTable = denizenTable;
+        new GameObject("Mesh Face Spawner").AddComponent<UT_MeshFaceSpawner>().spawnTable = denizenTable;
+        new GameObject("Wave Zone").AddComponent<ENV_DenizenWaveZone>().spawnTable = denizenTable;
+    }
+
+    /// <summary>Each spawner and wave zone spawns once; what appeared is printed.</summary>
+    private static void Spawn()
+    {
+        var before = new System.Collections.Generic.HashSet<GameObject>(UnityEngine.Object.FindObjectsOfType<GameObject>());
+        foreach (UT_SPT_Spawner s in UnityEngine.Object.FindObjectsOfType<UT_SPT_Spawner>()) s.Spawn("example");
+        foreach (UT_RadiusSpawner s in UnityEngine.Object.FindObjectsOfType<UT_RadiusSpawner>()) s.Spawn();
+        foreach (UT_TriggerSpawner s in UnityEngine.Object.FindObjectsOfType<UT_TriggerSpawner>()) s.Spawn();
+        foreach (UT_MeshFaceSpawner s in UnityEngine.Object.FindObjectsOfType<UT_MeshFaceSpawner>()) s.Spawn();
+        foreach (ENV_DenizenWaveZone z in UnityEngine.Object.FindObjectsOfType<ENV_DenizenWaveZone>()) z.SpawnDenizens();
+        Console.WriteLine("Spawned: " + string.Join(", ", System.Linq.Enumerable.Where(UnityEngine.Object.FindObjectsOfType<GameObject>(), g => !before.Contains(g))));
     }
 }

@@ -461,6 +461,14 @@ public class SpawnTable : ScriptableObject
         return go;
     }
 
+    /// <summary>A table of one entry per prefab, named as its prefab.</summary>
+    public static SpawnTable Of(params GameObject[] prefabs)
+    {
+        SpawnTable table = CreateInstance<SpawnTable>();
+        foreach (GameObject p in prefabs) table.spawnList.Add(new SpawnTableAsset { name = p.name, prefabs = { p } });
+        return table;
+    }
+
     /// <summary>Every object that spawners placed, in order.</summary>
     public static readonly List<GameObject> Spawned = new List<GameObject>();
 }

@@ -192,7 +192,10 @@ namespace UnityEngine
 
         internal static void Call(MonoBehaviour mb, string method)
         {
-            MethodInfo m = mb.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+            MethodInfo m = null;
+            // A private message of a base class counts too, as in Unity.
+            for (Type t = mb.GetType(); m == null && t != null; t = t.BaseType)
+                m = t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
             if (m == null) return;
             try { m.Invoke(mb, null); }
             catch (TargetInvocationException e) { Debug.LogError(mb.GetType().Name + "." + method + ": " + e.InnerException); }
