@@ -34,6 +34,8 @@ internal static class Program
                 + ", grip " + player.hands[0].gripStrength.ToString("0.0") + "/" + player.hands[1].gripStrength.ToString("0.0") + ", height " + player.standingHeight);
             foreach (UnityEngine.UI.Image bar in UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Image>())
                 if (bar.type == UnityEngine.UI.Image.Type.Filled) Console.WriteLine("On screen: " + bar.transform.parent.parent.name + " bar " + bar.fillAmount.ToString("0.00"));
+            foreach (UnityEngine.UI.RawImage img in UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.RawImage>())
+                if (img.texture != null) Console.WriteLine("On screen: " + img.transform.parent.name + "/" + img.gameObject.name);
             foreach (AudioSource sound in UnityEngine.Object.FindObjectsOfType<AudioSource>())
                 if (sound.clip != null) Console.WriteLine("Sound " + sound.clip.name + (sound.isPlaying ? " playing" : sound.isPaused ? " paused" : " stopped") + (sound.loop ? " on loop" : "") + " at volume " + sound.volume);
         }
