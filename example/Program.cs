@@ -31,9 +31,11 @@ internal static class Program
             if (words.Length > 0 && !Act(player, words)) CommandConsole.Execute(line.Trim());
             Engine.Run(1f);
             Console.WriteLine("Health " + player.health + ", move speed " + player.GetMoveSpeed() + ", at " + player.transform.position
-                + ", grip " + player.hands[0].gripStrength.ToString("0.0") + "/" + player.hands[1].gripStrength.ToString("0.0") + ", height " + player.standingHeight);
+                + ", grip " + player.hands[0].gripStrength.ToString("0.0") + "/" + player.hands[1].gripStrength.ToString("0.0") + ", height " + player.standingHeight
+                + ", fog " + FXManager.renderedFog + " x" + FXManager.renderedFogMultiplier + ", hand colour " + player.handSprites[0].color);
             foreach (UnityEngine.UI.Image bar in UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Image>())
                 if (bar.type == UnityEngine.UI.Image.Type.Filled) Console.WriteLine("On screen: " + bar.transform.parent.parent.name + " bar " + bar.fillAmount.ToString("0.00"));
+                else Console.WriteLine("On screen: " + bar.gameObject.name + " panel at alpha " + bar.color.a.ToString("0.00"));
             foreach (UnityEngine.UI.RawImage img in UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.RawImage>())
                 if (img.texture != null) Console.WriteLine("On screen: " + img.transform.parent.name + "/" + img.gameObject.name);
             foreach (AudioSource sound in UnityEngine.Object.FindObjectsOfType<AudioSource>())

@@ -151,7 +151,7 @@ public class ENT_Player : GameEntity
                 if (h.gripStrength <= 0f || !h.holding.Hold(h)) Release(i);
             }
             else h.SetGripStrength(h.gripStrength + 20f * dt);
-            handSprites[i].SetStaminaInfo(h.gripStrength / h.GetGripStrengthMax());
+            handSprites[i].SetStaminaInfo(1f - h.gripStrength / h.GetGripStrengthMax());
         }
         foreach (Perk p in perks.ToArray()) p.Tick(this);
     }
@@ -183,7 +183,10 @@ public class CL_GameManager : MonoBehaviour
     public static CL_GameManager gMan;
     public bool isPaused;
     public int roaches;
+    readonly FXManager fx = new FXManager();
     void Awake() => gMan = this;
+    /// <summary>Renders the frame's effects once the frame's updates are done.</summary>
+    void LateUpdate() => fx.FXRender();
     /// <summary>Banks roaches the player brought in.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddRoaches(int count) => roaches += count;
@@ -222,9 +225,9 @@ public class FXManager
 public class Hand_SpriteController : MonoBehaviour
 {
     public Color restedColor = Color.white, tiredColor = new Color(1f, 0.2f, 0.2f, 1f), color = Color.white;
-    /// <summary>Colours the hand from its stamina: 1 is rested, 0 spent.</summary>
+    /// <summary>Colours the hand from how much of its stamina is spent: 0 is rested, 1 spent.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetStaminaInfo(float amount) => color = Color.Lerp(tiredColor, restedColor, amount);
+    public void SetStaminaInfo(float amount) => color = Color.Lerp(restedColor, tiredColor, amount);
 }
 
 public class ObjectTagger : MonoBehaviour
