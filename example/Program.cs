@@ -62,7 +62,7 @@ internal static class Program
             case "damage": player.Damage(Damageable.DamageInfo.CreateDamageInfo(Number(words, 10f), "example")); return true;
             case "roach": CL_GameManager.gMan.AddRoaches((int)Number(words, 1f)); return true;
             case "kill": new GameObject("Teeth").AddComponent<DEN_Teeth>().Kill("player"); return true;
-            case "grab": player.Grab((int)Number(words, 0f), new GameObject("Handhold").AddComponent<CL_Handhold>()); return true;
+            case "grab": player.Grab((int)Number(words, 0f), Hold()); return true;
             case "release": player.Release((int)Number(words, 0f)); return true;
             case "spawn": Spawn(); return true;
         }
@@ -85,6 +85,35 @@ internal static class Program
         new GameObject("Trigger Spawner").AddComponent<UT_TriggerSpawner>().spawnTable = denizenTable;
         new GameObject("Mesh Face Spawner").AddComponent<UT_MeshFaceSpawner>().spawnTable = denizenTable;
         new GameObject("Wave Zone").AddComponent<ENV_DenizenWaveZone>().spawnTable = denizenTable;
+
+        HandholdManager holds = new GameObject("Handholds").AddComponent<HandholdManager>();
+        foreach (string kind in new[] { "normal", "crumble" })
+        {
+            GameObject prefab = Prefab("Hold_" + kind);
+            prefab.AddComponent<MeshRenderer>();
+            if (kind == "normal") prefab.AddComponent<CL_Handhold>(); else prefab.AddComponent<CL_Handhold_Breakable>();
+            holds.handholdTypes.Add(new HandholdManager.HandholdType { name = kind, prefab = prefab });
+        }
+        GameObject wall = new GameObject("Wall");
+        for (int i = 1; i <= 4; i++)
+        {
+            GameObject hold = new GameObject("handhold:normal.00" + i);
+            hold.AddComponent<MeshRenderer>();
+            hold.transform.SetParent(wall.transform);
+        }
+        holds.LoadHandholds(wall);
+    }
+
+    /// <summary>The wall's first whole handhold, or a plain one when none is left.</summary>
+    private static CL_Handhold Hold()
+    {
+        foreach (CL_Handhold hold in UnityEngine.Object.FindObjectsOfType<CL_Handhold>())
+            if (hold.transform.parent != null && hold.transform.parent.name == "Wall")
+            {
+                Console.WriteLine("Grabbed " + hold.GetType().Name + " " + hold.name);
+                return hold;
+            }
+        return new GameObject("Handhold").AddComponent<CL_Handhold>();
     }
 
     /// <summary>Each spawner and wave zone spawns once; what appeared is printed.</summary>
