@@ -20,7 +20,8 @@ internal static class Program
         new GameObject("GameManager").AddComponent<CL_GameManager>();
         ENT_Player player = new GameObject("Player").AddComponent<ENT_Player>();
         TrinketRegistry.StartRun(player, args);
-        Console.WriteLine("Run started with: " + string.Join(", ", args) + "; move speed " + player.GetMoveSpeed() + ", jump " + player.GetJumpPower());
+        Console.WriteLine("Run started with: " + string.Join(", ", args) + "; move speed " + player.GetMoveSpeed() + ", jump " + player.GetJumpPower()
+            + "; holding " + string.Join(", ", System.Linq.Enumerable.Select(player.handItems, i => i.itemData.prefabName)));
 
         BuildLevel();
         Engine.Run(1f);
@@ -65,6 +66,10 @@ internal static class Program
             case "grab": player.Grab((int)Number(words, 0f), Hold()); return true;
             case "release": player.Release((int)Number(words, 0f)); return true;
             case "spawn": Spawn(); return true;
+            case "use":
+                foreach (MonoBehaviour b in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
+                    if (b is Clickable c && c.CanInteract(new Clickable.InteractionInfo { player = player })) { Console.Write("Used " + b.name + ". "); Appeared(() => c.Interact(new Clickable.InteractionInfo { player = player })); break; }
+                return true;
         }
         return false;
     }
@@ -81,6 +86,7 @@ internal static class Program
         CL_AssetManager.database.denizenPrefabs.AddRange(new[] { teeth, door });
         SpawnTable roachTable = SpawnTable.Of(roaches), denizenTable = SpawnTable.Of(teeth, door);
         new GameObject("SPT Spawner").AddComponent<UT_SPT_Spawner>().spawnTable = roachTable;
+        new GameObject("Item Spawner").AddComponent<UT_SPT_Spawner>().spawnTable = SpawnTable.Of(CL_AssetManager.GetAssetGameObject("Item_Food", ""));
         new GameObject("Radius Spawner").AddComponent<UT_RadiusSpawner>().spawnTable = roachTable;
         new GameObject("Trigger Spawner").AddComponent<UT_TriggerSpawner>().spawnTable = denizenTable;
         new GameObject("Mesh Face Spawner").AddComponent<UT_MeshFaceSpawner>().spawnTable = denizenTable;
@@ -116,15 +122,20 @@ internal static class Program
         return new GameObject("Handhold").AddComponent<CL_Handhold>();
     }
 
-    /// <summary>Each spawner and wave zone spawns once; what appeared is printed.</summary>
-    private static void Spawn()
+    /// <summary>Each spawner and wave zone spawns once.</summary>
+    private static void Spawn() => Appeared(() =>
     {
-        var before = new System.Collections.Generic.HashSet<GameObject>(UnityEngine.Object.FindObjectsOfType<GameObject>());
         foreach (UT_SPT_Spawner s in UnityEngine.Object.FindObjectsOfType<UT_SPT_Spawner>()) s.Spawn("example");
         foreach (UT_RadiusSpawner s in UnityEngine.Object.FindObjectsOfType<UT_RadiusSpawner>()) s.Spawn();
         foreach (UT_TriggerSpawner s in UnityEngine.Object.FindObjectsOfType<UT_TriggerSpawner>()) s.Spawn();
         foreach (UT_MeshFaceSpawner s in UnityEngine.Object.FindObjectsOfType<UT_MeshFaceSpawner>()) s.Spawn();
         foreach (ENV_DenizenWaveZone z in UnityEngine.Object.FindObjectsOfType<ENV_DenizenWaveZone>()) z.SpawnDenizens();
+    });
+
+    private static void Appeared(Action act)
+    {
+        var before = new System.Collections.Generic.HashSet<GameObject>(UnityEngine.Object.FindObjectsOfType<GameObject>());
+        act();
         Console.WriteLine("Spawned: " + string.Join(", ", System.Linq.Enumerable.Where(UnityEngine.Object.FindObjectsOfType<GameObject>(), g => !before.Contains(g))));
     }
 }

@@ -261,7 +261,25 @@ public class WKAssetDatabase : ScriptableObject
 
 public class CL_AssetManager
 {
-    public static WKAssetDatabase database = ScriptableObject.CreateInstance<WKAssetDatabase>();
+    /// <summary>The game's loaded assets. Its items: a handgun, the handgun's 10mm ammo, a cleaver and food.</summary>
+    public static WKAssetDatabase database = GameItems();
+
+    static WKAssetDatabase GameItems()
+    {
+        WKAssetDatabase db = ScriptableObject.CreateInstance<WKAssetDatabase>();
+        void Add(string prefab, string name, HandItem hand = null, string tag = "")
+        {
+            GameObject go = new GameObject(prefab);
+            go.AddComponent<Item_Object>().itemData = new Item { prefabName = prefab, itemName = name, handItemAsset = hand, itemTag = tag };
+            go.AddComponent<Rigidbody>();
+            db.itemPrefabs.Add(go);
+        }
+        Add("Item_Handgun", "Handgun", new HandItem_Shoot { useAmmo = true, ammoTag = "10mm" });
+        Add("Item_10mm_Ammo", "10mm Magazine", tag: "10mm");
+        Add("Item_Cleaver", "Cleaver");
+        Add("Item_Food", "Canned Food");
+        return db;
+    }
 
     /// <summary>Combines the loaded databases afresh on each call (here the one base database).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
