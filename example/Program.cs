@@ -31,7 +31,7 @@ internal static class Program
             string[] words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (words.Length > 0 && !Act(player, words)) CommandConsole.Execute(line.Trim());
             Engine.Run(1f);
-            Console.WriteLine("Health " + player.health + ", move speed " + player.GetMoveSpeed() + ", at " + player.transform.position
+            Console.WriteLine("Health " + player.health + ", move speed " + player.GetMoveSpeed() + ", climb " + player.GetClimbSpeed() + ", at " + player.transform.position
                 + ", grip " + player.hands[0].gripStrength.ToString("0.0") + "/" + player.hands[1].gripStrength.ToString("0.0") + ", height " + player.standingHeight
                 + ", fog " + FXManager.renderedFog + " x" + FXManager.renderedFogMultiplier + ", hand colour " + player.handSprites[0].color);
             foreach (UnityEngine.UI.Image bar in UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Image>())
@@ -45,6 +45,8 @@ internal static class Program
         Console.WriteLine("Health " + player.health + ", dead " + player.dead);
         return 0;
     }
+
+    private static App_PerkPage _page;
 
     private static float Number(string[] words, float fallback) => words.Length > 1 ? float.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture) : fallback;
 
@@ -66,6 +68,14 @@ internal static class Program
             case "grab": player.Grab((int)Number(words, 0f), Hold()); return true;
             case "release": player.Release((int)Number(words, 0f)); return true;
             case "spawn": Spawn(); return true;
+            case "page":
+                _page = new GameObject("Perk Page").AddComponent<App_PerkPage>();
+                _page.outOfPerksRoot = new GameObject("Out of perks");
+                if (words.Length > 1 && words[1] == "unstable") { _page.perkPageType = App_PerkPage.PerkPageType.Unstable; _page.minCards = _page.maxCards = 1; _page.requiredPerkTags.Add("unstable-mixed"); }
+                _page.GenerateCards(false);
+                Console.WriteLine(_page.outOfPerksRoot.activeSelf ? "Out of perks" : "Cards: " + string.Join(", ", System.Linq.Enumerable.Select(_page.cards, c => c.perk.id)));
+                return true;
+            case "take": _page.TakeCard((int)Number(words, 0f)); Console.WriteLine("Perks: " + string.Join(", ", System.Linq.Enumerable.Select(player.perks, p => p.id + " x" + p.stackAmount))); return true;
             case "use":
                 foreach (MonoBehaviour b in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
                     if (b is Clickable c && c.CanInteract(new Clickable.InteractionInfo { player = player })) { Console.Write("Used " + b.name + ". "); Appeared(() => c.Interact(new Clickable.InteractionInfo { player = player })); break; }

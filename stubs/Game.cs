@@ -261,7 +261,7 @@ public class WKAssetDatabase : ScriptableObject
 
 public class CL_AssetManager
 {
-    /// <summary>The game's loaded assets. Its items: a handgun, the handgun's 10mm ammo, a cleaver and food.</summary>
+    /// <summary>The game's loaded assets: a handgun, the handgun's 10mm ammo, a cleaver, food and three standard perks.</summary>
     public static WKAssetDatabase database = GameItems();
 
     static WKAssetDatabase GameItems()
@@ -278,6 +278,12 @@ public class CL_AssetManager
         Add("Item_10mm_Ammo", "10mm Magazine", tag: "10mm");
         Add("Item_Cleaver", "Cleaver");
         Add("Item_Food", "Canned Food");
+        foreach (string id in new[] { "perk_steady_hands", "perk_light_feet", "perk_deep_pockets" })
+        {
+            Perk perk = ScriptableObject.CreateInstance<Perk>();
+            perk.id = perk.title = id;
+            db.perkAssets.Add(perk);
+        }
         return db;
     }
 
@@ -389,30 +395,26 @@ public class App_PerkPage : MonoBehaviour
     public int minCards = 3, maxCards = 3;
     public List<App_PerkPage_Card> cards = new List<App_PerkPage_Card>();
 
+    /// <summary>Deals the cards from the pool's perks that suit the page; a pool that runs out fails on its index.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void GenerateCards()
+    public void GenerateCards(bool reroll)
     {
         cards.Clear();
-        var picked = new List<Perk>();
-        for (int i = 0; i < maxCards; i++)
+        var candidates = CL_AssetManager.GetFullCombinedAssetDatabase().perkAssets.Where(p => p != null
+            && (int)p.spawnPool == (int)perkPageType && p.CanSpawn()
+            && requiredPerkTags.All(t => p.tags != null && p.tags.Contains(t))).ToList();
+        int count = UnityEngine.Random.Range(minCards, maxCards + 1);
+        for (int i = 0; i < count; i++)
         {
-            Perk p = GetRandomPerk(picked);
-            if (p == null) break;
-            picked.Add(p);
+            Perk p = GetRandomPerk(candidates);
+            candidates.Remove(p);
             cards.Add(new App_PerkPage_Card { perk = p });
         }
-        if (cards.Count < minCards) throw new IndexOutOfRangeException("Index was outside the bounds of the array.");
         if (outOfPerksRoot != null) outOfPerksRoot.SetActive(false);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public Perk GetRandomPerk(List<Perk> exclude)
-    {
-        var pool = CL_AssetManager.GetFullCombinedAssetDatabase().perkAssets.Where(p => p != null && !exclude.Contains(p)
-            && (int)p.spawnPool == (int)perkPageType && p.CanSpawn()
-            && requiredPerkTags.All(t => p.tags != null && p.tags.Contains(t))).ToList();
-        return pool.Count == 0 ? null : pool[UnityEngine.Random.Range(0, pool.Count)];
-    }
+    public Perk GetRandomPerk(List<Perk> perks) => perks[UnityEngine.Random.Range(0, perks.Count)];
 
     /// <summary>Takes the card: the player gets its perk.</summary>
     public void TakeCard(int index) => ENT_Player.GetPlayer().AddPerk(cards[index].perk, 1, true);
