@@ -37,6 +37,8 @@ internal static class Program
             foreach (UnityEngine.UI.Image bar in UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Image>())
                 if (bar.type == UnityEngine.UI.Image.Type.Filled) Console.WriteLine("On screen: " + bar.transform.parent.parent.name + " bar " + bar.fillAmount.ToString("0.00"));
                 else Console.WriteLine("On screen: " + bar.gameObject.name + " panel at alpha " + bar.color.a.ToString("0.00"));
+            foreach (GameObject copy in UnityEngine.Object.FindObjectsOfType<GameObject>())
+                if (copy.name == "Doppleganger" && copy.activeInHierarchy) Console.WriteLine("Doppleganger at " + copy.transform.position);
             foreach (UnityEngine.UI.RawImage img in UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.RawImage>())
                 if (img.texture != null) Console.WriteLine("On screen: " + img.transform.parent.name + "/" + img.gameObject.name);
             foreach (AudioSource sound in UnityEngine.Object.FindObjectsOfType<AudioSource>())
@@ -68,6 +70,12 @@ internal static class Program
             case "grab": player.Grab((int)Number(words, 0f), Hold()); return true;
             case "release": player.Release((int)Number(words, 0f)); return true;
             case "spawn": Spawn(); return true;
+            case "area":
+                M_Level level = new GameObject(words.Length > 1 ? words[1] : "Level").AddComponent<M_Level>();
+                level.levelName = level.name;
+                level.safeArea = words.Length > 2 && words[2] == "safe";
+                (WorldLoader.instance ?? new GameObject("World").AddComponent<WorldLoader>()).current = new WorldLoader.LevelInfo { level = level };
+                return true;
             case "page":
                 _page = new GameObject("Perk Page").AddComponent<App_PerkPage>();
                 _page.outOfPerksRoot = new GameObject("Out of perks");
