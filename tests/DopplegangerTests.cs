@@ -53,6 +53,39 @@ namespace ObbeVio.Tests
             Assert.Equal(health, player.health);
         }
 
+        // The embedded model is swapped for a file of another format while the reader runs.
+        static bool NotAModel(string name, ref System.IO.Stream __result)
+        {
+            if (name != "doppleganger.bin") return true;
+            __result = new System.IO.MemoryStream(System.Text.Encoding.ASCII.GetBytes("PK\u0003\u0004 not a model"));
+            return false;
+        }
+
+        [Fact]
+        public void AFileOfAnotherFormatIsRefusedAndNoCopyForms()
+        {
+            var model = HarmonyLib.Traverse.Create(typeof(DopplegangerModel));
+            object mesh = model.Field("_mesh").GetValue();
+            var harmony = new HarmonyLib.Harmony("obbevio.tests.notamodel");
+            harmony.Patch(HarmonyLib.AccessTools.Method(typeof(System.Reflection.Assembly).Assembly.GetType("System.Reflection.RuntimeAssembly"), "GetManifestResourceStream", new[] { typeof(string) }),
+                new HarmonyLib.HarmonyMethod(typeof(DopplegangerTests), nameof(NotAModel)));
+            model.Field("_mesh").SetValue(null);
+            try
+            {
+                Assert.Null(DopplegangerModel.Create());
+                Walked();
+                Engine.Run(6f);
+                Assert.Null(Copy());
+            }
+            finally
+            {
+                harmony.UnpatchAll("obbevio.tests.notamodel");
+                model.Field("_mesh").SetValue(mesh);
+                model.Field("_failed").SetValue(false);
+                HarmonyLib.Traverse.Create(DopplegangerController.Instance).Field("_doppelFailed").SetValue(false);
+            }
+        }
+
         [Fact]
         public void ASafeAreaPausesItAndTheNextAreaRestartsItFiveSecondsBehind()
         {
