@@ -85,8 +85,9 @@ internal static class Program
                 return true;
             case "take": _page.TakeCard((int)Number(words, 0f)); Console.WriteLine("Perks: " + string.Join(", ", System.Linq.Enumerable.Select(player.perks, p => p.id + " x" + p.stackAmount))); return true;
             case "use":
+                var info = new Clickable.InteractionInfo { player = player };
                 foreach (MonoBehaviour b in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
-                    if (b is Clickable c && c.CanInteract(new Clickable.InteractionInfo { player = player })) { Console.Write("Used " + b.name + ". "); Appeared(() => c.Interact(new Clickable.InteractionInfo { player = player })); break; }
+                    if (b is Clickable c && c.CanInteract(info)) { Console.Write("Used " + b.name + ". "); Appeared(() => c.Interact(info)); break; }
                 return true;
         }
         return false;
