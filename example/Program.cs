@@ -29,7 +29,8 @@ internal static class Program
         while ((line = Console.ReadLine()) != null)
         {
             string[] words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            if (words.Length > 0 && !Act(player, words)) CommandConsole.Execute(line.Trim());
+            try { if (words.Length > 0 && !Act(player, words)) CommandConsole.Execute(line.Trim()); }
+            catch (Exception e) { Debug.LogError(e.ToString()); }
             Engine.Run(1f);
             Console.WriteLine("Health " + player.health + ", move speed " + player.GetMoveSpeed() + ", climb " + player.GetClimbSpeed() + ", at " + player.transform.position
                 + ", grip " + player.hands[0].gripStrength.ToString("0.0") + "/" + player.hands[1].gripStrength.ToString("0.0") + ", height " + player.standingHeight
