@@ -238,7 +238,9 @@ namespace ObbeVio
             _openT += dt;
             // Example: an OpenFrameTime of 0.1 gives 4 × 0.1 = 0.4s the player must hold the
             // crouch.
-            float seq = OpenSequence.Length * Mathf.Max(0.005f, DozerConfig.OpenFrameTime.Value);
+            float frameTime = Mathf.Max(0.005f, DozerConfig.OpenFrameTime.Value);
+            float seq = OpenSequence.Length * frameTime;
+            int step = Mathf.Min(OpenSequence.Length - 1, (int)(_openT / frameTime));
 
             // Crouch, and keep still if the setting asks for it, until the
             // open has played out and it goes away. Stand up, or move when it
@@ -246,11 +248,11 @@ namespace ObbeVio
             bool still = !DozerConfig.RequireStill.Value || !IsMoving(player);
             // This is checked before the timeout, so standing on the last frame still brings the
             // lunge.
-            if (!crouch || !still) { BeginAttack(0); return; }
+            if (!crouch || !still) { BeginAttack(step); return; }
 
             if (_openT >= seq) { Vanish(); return; }
 
-            SetAnimCell(_dozerImg, OpenSequence[0]);
+            SetAnimCell(_dozerImg, OpenSequence[step]);
         }
 
         // ------------------------------------------------------------------

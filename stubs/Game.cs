@@ -53,7 +53,7 @@ public class BuffManager
     public readonly List<BuffContainer> containers = new List<BuffContainer>();
     public bool HasBuffContainer(string id) => containers.Any(c => c.id == id);
     public void AddBuff(BuffContainer c) => containers.Add(c);
-    public void RemoveBuff(string id) => containers.RemoveAll(c => c.id == id);
+    public void RemoveBuffContainer(string id) => containers.RemoveAll(c => c.id == id);
     public float GetBuff(string id) => containers.Sum(c => c.buffs.Where(b => b.id == id).Sum(b => b.maxAmount) * c.multiplier);
 }
 

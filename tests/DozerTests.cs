@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
@@ -42,7 +43,15 @@ namespace ObbeVio.Tests
         {
             ENT_Player player = Loaded.StartRun("brokenshoes_dozer");
             player.crouching = true;
-            Engine.Run(1.8f);
+            var cells = new HashSet<(float, float)>();
+            for (int i = 0; i < 108; i++)
+            {
+                Engine.Frame();
+                RawImage mouth = Object.FindObjectsOfType<RawImage>().FirstOrDefault(g => g.gameObject.name == "Dozer");
+                if (mouth != null) cells.Add((mouth.uvRect.x, mouth.uvRect.y));
+            }
+            // The closed mouth, then the two open and the two stretched frames in turn.
+            Assert.Equal(5, cells.Count);
             Assert.Equal(100f, player.health);
             Assert.False(Shown("Dozer"));
             Engine.Run(1.2f);

@@ -46,6 +46,13 @@ namespace ObbeVio.Tests
             Bar = 100f;
             Engine.Run(1f);
             Assert.True(Severity < severity);
+            // Losing the perk while slowed takes the slow away with it.
+            Bar = 0f;
+            Engine.Run(2f);
+            Assert.True(player.GetMoveSpeed() < 4f);
+            player.perks.Clear();
+            Engine.Frame(0.02f);
+            Assert.Equal(4f, player.GetMoveSpeed());
         }
 
         [Fact]
