@@ -281,7 +281,7 @@ namespace ObbeVio
         private void Deactivate()
         {
             _active = false;
-            if (_player != null && _debuff != null) _player.curBuffs.RemoveBuffContainer(_debuff.id);
+            if (_debuff != null) _player.curBuffs.RemoveBuffContainer(_debuff.id);
             _player = null;
             _debuff = null;
             if (_hud != null) _hud.SetVisible(false);
