@@ -280,9 +280,9 @@ namespace ObbeVio
                 }
                 else
                 {
-                    float leg_phase = _phase + (leg == 0 ? 0f : Mathf.PI);
-                    splay = gait * Mathf.Sin(leg_phase);
-                    knee = 50f * move * Mathf.Max(0f, Mathf.Cos(leg_phase));
+                    float legPhase = _phase + (leg == 0 ? 0f : Mathf.PI);
+                    splay = gait * Mathf.Sin(legPhase);
+                    knee = 50f * move * Mathf.Max(0f, Mathf.Cos(legPhase));
                     split = 0f;
                 }
 
@@ -291,22 +291,22 @@ namespace ObbeVio
                 _splay[leg] = _init ? Mathf.Lerp(_splay[leg], split, alpha) : split;
 
                 float s = leg == 0 ? -1f : 1f;
-                float rl = _thigh[leg] * Mathf.Deg2Rad;
+                float thighRad = _thigh[leg] * Mathf.Deg2Rad;
                 // The shin bends only backward from the thigh; a negative knee angle is treated as
                 // straight.
-                float rr = (_thigh[leg] - Mathf.Max(0f, _knee[leg])) * Mathf.Deg2Rad;
-                float rs = _splay[leg] * Mathf.Deg2Rad;
+                float shinRad = (_thigh[leg] - Mathf.Max(0f, _knee[leg])) * Mathf.Deg2Rad;
+                float splayRad = _splay[leg] * Mathf.Deg2Rad;
                 // Sideways splay is mirrored per leg by s, and the thigh angle tips the leg
                 // forward.
-                var tp = new Vector3(
-                    s * Mathf.Sin(rs), -Mathf.Cos(rl), Mathf.Sin(rl)).normalized;
-                var rp = new Vector3(
-                    s * Mathf.Sin(rs), -Mathf.Cos(rr), Mathf.Sin(rr)).normalized;
+                var thighDir = new Vector3(
+                    s * Mathf.Sin(splayRad), -Mathf.Cos(thighRad), Mathf.Sin(thighRad)).normalized;
+                var shinDir = new Vector3(
+                    s * Mathf.Sin(splayRad), -Mathf.Cos(shinRad), Mathf.Sin(shinRad)).normalized;
                 _thighRot[leg] =
-                    Quaternion.FromToRotation(Vector3.down, tp);
+                    Quaternion.FromToRotation(Vector3.down, thighDir);
                 _shinRot[leg] =
-                    Quaternion.FromToRotation(Vector3.down, rp);
-                _kneePos[leg] = _hip[leg] + tp * KneeY;
+                    Quaternion.FromToRotation(Vector3.down, shinDir);
+                _kneePos[leg] = _hip[leg] + thighDir * KneeY;
             }
         }
 

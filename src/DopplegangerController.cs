@@ -199,8 +199,7 @@ namespace ObbeVio
 				if (hands.Length > 0) g0 = ReadGrip(hands[0], player, out grip0);
 				if (hands.Length > 1) g1 = ReadGrip(hands[1], player, out grip1);
 			}
-			bool grounded = false;
-			grounded = Priv.Get<bool>(player, "isGrounded", false);
+			bool grounded = Priv.Get<bool>(player, "isGrounded", false);
 
 			_samples.Add(new Sample()
 			{

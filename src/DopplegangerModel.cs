@@ -545,9 +545,9 @@ namespace ObbeVio
             // copy of submesh 1: it takes submesh 1's classification vertex by vertex, and
             // only submesh 1 counts towards the hip positions
             bool reweld = subLen.Count >= 3 && subLen[1] == subLen[2];
-            // armEnd limits the hip average to submesh 1 when submesh 2 is a copy, so each vertex
+            // hipEnd limits the hip average to submesh 1 when submesh 2 is a copy, so each vertex
             // counts only once.
-            int armEnd = reweld ? 2 : subLen.Count;
+            int hipEnd = reweld ? 2 : subLen.Count;
 
             // Submesh 0 is never classified, so its vertices keep side 0 and weight 0.
             for (int si = 1; si < subLen.Count; si++)
@@ -576,7 +576,7 @@ namespace ObbeVio
             float sumL = 0f, sumR = 0f;
             int nL = 0, nR = 0;
             // For example, left leg vertices at x -0.07 and -0.05 give HipX[0] = -0.06.
-            for (int si = 1; si < armEnd && si < subLen.Count; si++)
+            for (int si = 1; si < hipEnd && si < subLen.Count; si++)
             {
                 for (int k = 0; k < subLen[si]; k++)
                 {
