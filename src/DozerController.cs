@@ -474,9 +474,8 @@ namespace ObbeVio
         {
             if (img == null) return;
             int c = index % DozerFrames.AnimCols, r = index / DozerFrames.AnimCols;
-            // Each cell is 308px (300 plus 4 each side). The sheet is taken as 4 by 2 of those,
-            // whatever AnimCols says.
-            float cell = DozerFrames.AnimCell + 2 * DozerFrames.AnimPad, sheetW = 4 * cell, sheetH = 2 * cell;
+            // Each cell is 308px (300 plus 4 each side), and the sheet is 4 by 2 of those.
+            float cell = DozerFrames.AnimCell + 2 * DozerFrames.AnimPad, sheetW = DozerFrames.AnimCols * cell, sheetH = DozerFrames.AnimRows * cell;
             float x = c * cell + DozerFrames.AnimPad, y = r * cell + DozerFrames.AnimPad;
             float size = DozerFrames.AnimCell;
             // The V origin is at the bottom but rows count from the top, hence the flip. Example:
