@@ -638,13 +638,13 @@ namespace ObbeVio
         {
             perk = null;
             // Hoarder's Delight and Infinite Finite build their own perks.
-            if (id == "calrotro_hoarders_delight")
+            if (id == HoardersDelight.PerkId)
             {
                 if (!HoardersDelightConfig.Enabled.Value) return false;
                 perk = HoardersDelight.Get();
                 return perk != null;
             }
-            if (id == "calrotro_infinite_finite")
+            if (id == InfiniteFinite.PerkId)
             {
                 if (!InfiniteFiniteConfig.Enabled.Value) return false;
                 perk = InfiniteFinite.Get();

@@ -137,7 +137,7 @@ namespace ObbeVio
             foreach (object o in perks)
             {
                 Perk perk = o as Perk;
-                if (perk != null && perk.id == "calrotro_infinite_finite") return true;
+                if (perk != null && perk.id == InfiniteFinite.PerkId) return true;
             }
             return false;
         }

@@ -100,7 +100,7 @@ namespace ObbeVio
                 {
                     if (p == null) continue;
                     total++;
-                    bool isHoarders = p.id == "calrotro_hoarders_delight";
+                    bool isHoarders = p.id == HoardersDelight.PerkId;
                     if (isHoarders) hoarders = "in the pool";
                     bool rightPool;
                     // The report mirrors the page's filters in order: the pool first, then the

@@ -138,7 +138,7 @@ namespace ObbeVio
                 return;
             }
             // This is checked before adding, so the command never gives a second copy.
-            if (player.HasPerk("calrotro_hoarders_delight"))
+            if (player.HasPerk(HoardersDelight.PerkId))
             {
                 Say("You already have Hoarder's Delight.");
                 return;
