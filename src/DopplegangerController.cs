@@ -169,7 +169,7 @@ namespace ObbeVio
 			// Feet = bottom of the player's collider; without a collider, the transform minus half the standing height.
 			Vector3 feet;
 			float height;
-			Collider col = player.cCon != null ? (Collider)player.cCon : player.capsuleCollider;
+			Collider col = player.cCon != null ? player.cCon : player.capsuleCollider;
 			if (col != null)
 			{
 				Bounds b = col.bounds;
@@ -337,7 +337,7 @@ namespace ObbeVio
 
 			Vector3 pos;
 			float halfH;
-			Collider col = player.cCon != null ? (Collider)player.cCon : player.capsuleCollider;
+			Collider col = player.cCon != null ? player.cCon : player.capsuleCollider;
 			if (col != null)
 			{
 				pos = col.bounds.center;
